@@ -14,6 +14,7 @@ internal partial class Module
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void CoTaskMemFree(void* memory);
 
+    [System.Runtime.InteropServices.DllImport("win32")]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void delete(void* memory);
 
@@ -38,9 +39,11 @@ internal partial class Module
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe uint WaitForSingleObject(void* handle, uint milliseconds);
 
+    [System.Runtime.InteropServices.DllImport("win32")]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe int CoInitialize(void* reserved);
 
+    [System.Runtime.InteropServices.DllImport("win32")]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern void CoUninitialize();
 
@@ -53,6 +56,7 @@ internal partial class Module
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void VariantInit(tagVARIANT* variant);
 
+    [System.Runtime.InteropServices.DllImport("win32")]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern unsafe void* @new(uint size);
 
@@ -82,6 +86,61 @@ internal partial class Module
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged | System.Runtime.CompilerServices.MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
     public static extern uint _wWinMainCRTStartup();
+
+    public static int comInitCount;
+
+    /// <summary>
+    /// The managed start: brings up a device in each of the 20 slots, then tears it all down.
+    /// </summary>
+    public static unsafe int Main()
+    {
+        videoInput* input = ConstructVideoInput((videoInput*)@new((uint)sizeof(videoInput)));
+
+        for (int deviceID = 0; deviceID < 20; ++deviceID)
+            ResetDevice(input, deviceID);
+
+        DestroyVideoInput(input);
+
+        delete(input);
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Leaves all 20 slots empty for ResetDevice to fill, and adds one level of COM
+    /// initialization; only the first level calls CoInitialize.
+    /// </summary>
+    public static unsafe videoInput* ConstructVideoInput(videoInput* h)
+    {
+        videoDevice** devices = (videoDevice**)((byte*)h + 148);
+
+        for (int deviceID = 0; deviceID < 20; ++deviceID)
+            devices[deviceID] = null;
+
+        if (comInitCount == 0)
+            CoInitialize(null);
+
+        ++comInitCount;
+
+        return h;
+    }
+
+    public static unsafe videoDevice* ConstructVideoDevice(videoDevice* h)
+    {
+        h->sgCallback = (SampleGrabberCallback*)@new((uint)sizeof(SampleGrabberCallback));
+
+        return h;
+    }
+
+    /// <summary>
+    /// The device allocated its callback, so it releases and frees it.
+    /// </summary>
+    public static unsafe void DestroyVideoDevice(videoDevice* h)
+    {
+        SampleGrabberRelease(h->sgCallback);
+
+        delete(h->sgCallback);
+    }
 
     /// <summary>
     /// Returns a fixed count and tracks nothing, so COM reference counting never decides when the
@@ -183,9 +242,8 @@ internal partial class Module
                 delete(device);
             }
 
-            // The walk steps 4 bytes, one 32-bit pointer, per slot. Twenty steps cover bytes 148
-            // through 227 of videoInput.
-            w = (videoDevice**)((nint)w + 4);
+            // The walk steps one pointer per slot, as ResetDevice indexes the table.
+            w = (videoDevice**)((nint)w + sizeof(videoDevice*));
 
             --remaining;
         }

@@ -192,6 +192,8 @@ internal partial class Module
                 DestroyVideoDevice(w);
 
                 delete(w);
+
+                devices[deviceID] = null;
             }
 
             // Raw memory only; the size passed here must cover everything ConstructVideoDevice
@@ -200,8 +202,8 @@ internal partial class Module
 
             videoDevice* device;
 
-            // If construction throws, the fresh block is freed before rethrowing, and the slot is
-            // not assigned on that path.
+            // If construction throws, the fresh block is freed before rethrowing, and the slot stays
+            // empty on that path.
             try
             {
                 // A null allocation leaves device null, so the slot ends up empty instead of

@@ -110,9 +110,9 @@ internal partial class Module
     /// Leaves all 20 slots empty for ResetDevice to fill, and adds one level of COM
     /// initialization; only the first level calls CoInitialize.
     /// </summary>
-    public static unsafe videoInput* ConstructVideoInput(videoInput* h)
+    public static unsafe videoInput* ConstructVideoInput(videoInput* input)
     {
-        videoDevice** devices = (videoDevice**)((byte*)h + 148);
+        videoDevice** devices = (videoDevice**)((byte*)input + 148);
 
         for (int deviceID = 0; deviceID < 20; ++deviceID)
             devices[deviceID] = null;
@@ -122,47 +122,47 @@ internal partial class Module
 
         ++comInitCount;
 
-        return h;
+        return input;
     }
 
-    public static unsafe videoDevice* ConstructVideoDevice(videoDevice* h)
+    public static unsafe videoDevice* ConstructVideoDevice(videoDevice* device)
     {
-        h->sgCallback = (SampleGrabberCallback*)@new((uint)sizeof(SampleGrabberCallback));
+        device->sgCallback = (SampleGrabberCallback*)@new((uint)sizeof(SampleGrabberCallback));
 
-        return h;
+        return device;
     }
 
     /// <summary>
     /// The device allocated its callback, so it releases and frees it.
     /// </summary>
-    public static unsafe void DestroyVideoDevice(videoDevice* h)
+    public static unsafe void DestroyVideoDevice(videoDevice* device)
     {
-        SampleGrabberRelease(h->sgCallback);
+        SampleGrabberRelease(device->sgCallback);
 
-        delete(h->sgCallback);
+        delete(device->sgCallback);
     }
 
     /// <summary>
     /// Returns a fixed count and tracks nothing, so COM reference counting never decides when the
     /// callback object lives or dies.
     /// </summary>
-    public static unsafe uint SampleGrabberAddRef(SampleGrabberCallback* h)
+    public static unsafe uint SampleGrabberAddRef(SampleGrabberCallback* callback)
         => 1;
 
     /// <summary>
     /// Never frees the object and returns a fixed value; whoever allocated the callback must
     /// release it.
     /// </summary>
-    public static unsafe uint SampleGrabberRelease(SampleGrabberCallback* h)
+    public static unsafe uint SampleGrabberRelease(SampleGrabberCallback* callback)
         => 2;
 
     /// <summary>
     /// Hands back the same pointer for every requested interface and always reports success,
     /// without adjusting any count.
     /// </summary>
-    public static unsafe int SampleGrabberQueryInterface(SampleGrabberCallback* h, _GUID* riid, void** ppvObject)
+    public static unsafe int SampleGrabberQueryInterface(SampleGrabberCallback* callback, _GUID* riid, void** ppvObject)
     {
-        *ppvObject = h;
+        *ppvObject = callback;
 
         return 0;
     }
@@ -171,34 +171,34 @@ internal partial class Module
     /// Always returns a negative HRESULT, which COM treats as failure, and never reads pBuffer or
     /// BufferLen.
     /// </summary>
-    public static unsafe int SampleGrabberSampleCB(SampleGrabberCallback* h, double Time, byte* pBuffer, int BufferLen)
+    public static unsafe int SampleGrabberSampleCB(SampleGrabberCallback* callback, double Time, byte* pBuffer, int BufferLen)
         => -2147467263;
 
     /// <summary>
     /// IDs outside 0..19 are ignored without any error.
     /// </summary>
-    public static unsafe void ResetDevice(videoInput* h, int deviceID)
+    public static unsafe void ResetDevice(videoInput* input, int deviceID)
     {
         if (deviceID >= 0 && deviceID < 20)
         {
             // The device pointer table starts 148 bytes into videoInput and holds 20 slots.
-            videoDevice** devices = (videoDevice**)((byte*)h + 148);
-            videoDevice* w = devices[deviceID];
+            videoDevice** devices = (videoDevice**)((byte*)input + 148);
+            videoDevice* block = devices[deviceID];
 
-            if (w != null)
+            if (block != null)
             {
                 // The device is torn down before its memory is freed, because it cannot be touched
                 // after delete.
-                DestroyVideoDevice(w);
+                DestroyVideoDevice(block);
 
-                delete(w);
+                delete(block);
 
                 devices[deviceID] = null;
             }
 
             // Raw memory only; the size passed here must cover everything ConstructVideoDevice
             // initializes.
-            w = (videoDevice*)@new(892);
+            block = (videoDevice*)@new(892);
 
             videoDevice* device;
 
@@ -208,14 +208,14 @@ internal partial class Module
             {
                 // A null allocation leaves device null, so the slot ends up empty instead of
                 // holding a device.
-                if (w != null)
-                    device = ConstructVideoDevice(w);
+                if (block != null)
+                    device = ConstructVideoDevice(block);
                 else
                     device = null;
             }
             catch
             {
-                delete(w);
+                delete(block);
                 throw;
             }
 
@@ -228,14 +228,14 @@ internal partial class Module
     /// Releases every one of the 20 slots, whatever ResetDevice last put in them, and then drops
     /// one level of COM initialization.
     /// </summary>
-    public static unsafe void DestroyVideoInput(videoInput* h)
+    public static unsafe void DestroyVideoInput(videoInput* input)
     {
-        videoDevice** w = (videoDevice**)((byte*)h + 148);
+        videoDevice** slot = (videoDevice**)((byte*)input + 148);
         uint remaining = 20;
 
         do
         {
-            videoDevice* device = *w;
+            videoDevice* device = *slot;
 
             if (device != null)
             {
@@ -245,7 +245,7 @@ internal partial class Module
             }
 
             // The walk steps one pointer per slot, as ResetDevice indexes the table.
-            w = (videoDevice**)((nint)w + sizeof(videoDevice*));
+            slot = (videoDevice**)((nint)slot + sizeof(videoDevice*));
 
             --remaining;
         }

@@ -245,7 +245,7 @@ internal partial class Module
             }
 
             // The walk steps one pointer per slot, as ResetDevice indexes the table.
-            slot = (videoDevice**)((nint)slot + sizeof(videoDevice*));
+            ++slot;
 
             --remaining;
         }

@@ -219,7 +219,7 @@ internal partial class Module
                 throw;
             }
 
-            // The slot is only overwritten after construction has finished.
+            // The slot gets the new device only after construction has finished.
             devices[deviceID] = device;
         }
     }
